@@ -670,4 +670,113 @@ namespace Lanronia.ClipboardBridge {
             clone = new FormatEnumerator(formats) { index = this.index };
         }
     }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    internal struct FileDescriptor {
+        public uint flags;
+        public Guid clsid;
+        public int sizeX;
+        public int sizeY;
+        public int pointX;
+        public int pointY;
+        public uint attributes;
+        public System.Runtime.InteropServices.ComTypes.FILETIME creationTime;
+        public System.Runtime.InteropServices.ComTypes.FILETIME lastAccessTime;
+        public System.Runtime.InteropServices.ComTypes.FILETIME writeTime;
+        public uint fileSizeHigh;
+        public uint fileSizeLow;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
+        public string fileName;
+    }
+
+    internal sealed class LazyFileContentStream : IStream {
+        private const int E_NOTIMPL = unchecked((int)0x80004001);
+        private const int STGTY_STREAM = 2;
+        private const int STREAM_SEEK_SET = 0;
+        private const int STREAM_SEEK_CUR = 1;
+
+        private readonly MaterializeBroker broker;
+        private readonly string offerId;
+        private readonly int expectedCount;
+        private readonly int fileIndex;
+        private readonly long byteLength;
+        private FileStream stream;
+        private long position;
+
+        public LazyFileContentStream(
+            MaterializeBroker broker,
+            string offerId,
+            int expectedCount,
+            int fileIndex,
+            long byteLength
+        ) {
+            this.broker = broker;
+            this.offerId = offerId;
+            this.expectedCount = expectedCount;
+            this.fileIndex = fileIndex;
+            this.byteLength = byteLength;
+        }
+
+        public void Read(byte[] buffer, int count, IntPtr bytesRead) {
+            if (stream == null) {
+                var path = broker.GetPath(offerId, fileIndex, expectedCount);
+                stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            }
+            stream.Position = position;
+            var read = stream.Read(buffer, 0, count);
+            position += read;
+            if (bytesRead != IntPtr.Zero) {
+                Marshal.WriteInt32(bytesRead, read);
+            }
+        }
+
+        public void Seek(long offset, int origin, IntPtr newPosition) {
+            if (origin == STREAM_SEEK_SET) {
+                position = offset;
+            } else if (origin == STREAM_SEEK_CUR) {
+                position += offset;
+            } else {
+                position = byteLength + offset;
+            }
+            if (newPosition != IntPtr.Zero) {
+                Marshal.WriteInt64(newPosition, position);
+            }
+        }
+
+        public void Stat(out System.Runtime.InteropServices.ComTypes.STATSTG statistics, int flags) {
+            statistics = new System.Runtime.InteropServices.ComTypes.STATSTG { type = STGTY_STREAM, cbSize = byteLength };
+        }
+
+        public void Write(byte[] buffer, int count, IntPtr bytesWritten) {
+            throw new COMException("Write 未实现", E_NOTIMPL);
+        }
+
+        public void SetSize(long size) {
+            throw new COMException("SetSize 未实现", E_NOTIMPL);
+        }
+
+        public void CopyTo(IStream target, long count, IntPtr bytesRead, IntPtr bytesWritten) {
+            throw new COMException("CopyTo 未实现", E_NOTIMPL);
+        }
+
+        public void Commit(int flags) {
+            throw new COMException("Commit 未实现", E_NOTIMPL);
+        }
+
+        public void Revert() {
+            throw new COMException("Revert 未实现", E_NOTIMPL);
+        }
+
+        public void LockRegion(long offset, long count, int lockType) {
+            throw new COMException("LockRegion 未实现", E_NOTIMPL);
+        }
+
+        public void UnlockRegion(long offset, long count, int lockType) {
+            throw new COMException("UnlockRegion 未实现", E_NOTIMPL);
+        }
+
+        public void Clone(out IStream clone) {
+            throw new COMException("Clone 未实现", E_NOTIMPL);
+        }
+    }
 }
