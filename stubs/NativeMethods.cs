@@ -87,8 +87,8 @@ namespace Lanronia.ClipboardBridge {
         // The program that pastes, as Windows Explorer does: descriptors, drop effect, then each file's stream.
         private static void Paste(IDataObject data, string folder) {
             try {
-                var descriptors = GetGlobal(data, "FileGroupDescriptorW", -1);
-                var dropEffect = GetGlobal(data, "Preferred DropEffect", -1);
+                var descriptors = GetGlobal(data, "FileGroupDescriptorW");
+                var dropEffect = GetGlobal(data, "Preferred DropEffect");
                 var copy = Marshal.ReadInt32(dropEffect) == 1;
                 Marshal.FreeHGlobal(dropEffect);
                 if (!copy) {
@@ -130,8 +130,8 @@ namespace Lanronia.ClipboardBridge {
             }
         }
 
-        private static IntPtr GetGlobal(IDataObject data, string formatName, int index) {
-            var format = MakeFormat(formatName, index, TYMED.TYMED_HGLOBAL);
+        private static IntPtr GetGlobal(IDataObject data, string formatName) {
+            var format = MakeFormat(formatName, -1, TYMED.TYMED_HGLOBAL);
             STGMEDIUM medium;
             data.GetData(ref format, out medium);
             return medium.unionmember;
