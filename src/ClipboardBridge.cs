@@ -224,7 +224,13 @@ namespace Lanronia.ClipboardBridge {
                         waiter.Paths[index] = command.paths[index];
                         waiter.Ready[index] = true;
                     }
-                    completed[waiter.OfferId] = Validate(command.paths, waiter.ExpectedCount);
+                    try {
+                        completed[waiter.OfferId] = Validate(command.paths, waiter.ExpectedCount);
+                    } catch (COMException error) {
+                        waiter.Error = error.Message;
+                        inflightByOffer.Remove(waiter.OfferId);
+                        throw;
+                    }
                     inflightByOffer.Remove(waiter.OfferId);
                     waiter.Finished = true;
                 } else if (waiter.AllReady()) {

@@ -51,6 +51,13 @@ namespace Lanronia.ClipboardBridge.Tests {
             broker.ResolveFile(new BridgeCommand { requestId = requestId, fileIndex = 0, path = file + ".missing" });
             var missing = await Assert.ThrowsAsync<COMException>(() => pending);
             Assert.Equal("物化文件不存在: " + file + ".missing", missing.Message);
+
+            pending = GetPathAsync();
+            var paths = new[] { file + ".missing" };
+            Assert.Throws<COMException>(() => broker.Resolve(new BridgeCommand { requestId = WaitForRequest(2), paths = paths }));
+            missing = await Assert.ThrowsAsync<COMException>(() => pending);
+            Assert.Equal("物化文件不存在: " + file + ".missing", missing.Message);
+            Assert.False(broker.IsInflight("o1"));
         }
 
         [Fact]
