@@ -163,9 +163,9 @@ namespace Lanronia.ClipboardBridge {
             }
         }
 
-        private static void WaitWithComPump(ManualResetEventSlim waiter, int timeoutMs) {
+        private static void WaitWithComPump(ManualResetEventSlim updated, int timeoutMs) {
             try {
-                IntPtr handle = waiter.WaitHandle.SafeWaitHandle.DangerousGetHandle();
+                IntPtr handle = updated.WaitHandle.SafeWaitHandle.DangerousGetHandle();
                 uint reason;
                 NativeMethods.CoWaitForMultipleHandles(
                     24u,
@@ -174,9 +174,9 @@ namespace Lanronia.ClipboardBridge {
                     new IntPtr[] { handle },
                     out reason);
             } catch {
-                waiter.Wait(timeoutMs);
+                updated.Wait(timeoutMs);
             } finally {
-                try { waiter.Reset(); } catch { }
+                try { updated.Reset(); } catch { }
             }
         }
 
