@@ -664,7 +664,7 @@ namespace Lanronia.ClipboardBridge {
 
         public int Skip(int count) {
             index = Math.Min(formats.Length, index + count);
-            return index >= formats.Length ? 1 : 0;
+            return index >= formats.Length ? 1 : NativeMethods.S_OK;
         }
 
         public int Reset() {
